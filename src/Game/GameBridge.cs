@@ -82,11 +82,11 @@ namespace RiftbreakerTwitchChaos.Tray.Game
                         // null, counts as not ready.
                         if (observedStatus != null && observedStatus.StartsWith("ready:1:", StringComparison.Ordinal))
                         {
-                            // Limited to 4 parts so a session id containing ':' stays whole.
+                            // Limited to 3 parts so a session id containing ':' stays whole.
                             // Example: "ready:1:x:y:z" gives session "x:y:z".
-                            string[] parts = observedStatus.Split(new[] { ':' }, 4);
-                            // An empty or missing fourth part leaves the session id null.
-                            string gameSessionId = parts.Length == 4 && parts[3].Length > 0 ? parts[3] : null;
+                            string[] parts = observedStatus.Split(new[] { ':' }, 3);
+                            // An empty third part leaves the session id null.
+                            string gameSessionId = parts.Length == 3 && parts[2].Length > 0 ? parts[2] : null;
                             lock (_sync) { _ready = true; _modStatus = observedStatus; _gameSessionId = gameSessionId; }
                             SetStatus("Ready");
                             _log.Info("Mod ready: " + observedStatus);
