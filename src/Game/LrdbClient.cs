@@ -53,9 +53,11 @@ namespace RiftbreakerTwitchChaos.Tray.Game
                 // replies.
                 Disconnect();
                 TcpClient client = new TcpClient(System.Net.Sockets.AddressFamily.InterNetwork) { NoDelay = true };
+                // Held from the start, so Disconnect closes it when the connect fails or times out.
+                _client = client;
                 Task connect = client.ConnectAsync("127.0.0.1", _port);
                 await WithTimeout(connect, OperationTimeout, cancellationToken).ConfigureAwait(false);
-                _client = client; _stream = client.GetStream(); _receiveBuffer.Clear();
+                _stream = client.GetStream(); _receiveBuffer.Clear();
                 _log.Info("Connected to LRDB at 127.0.0.1:" + _port);
                 // The game is resumed in every case, even when the status probe fails.
                 try { await EnterPauseAsync(cancellationToken).ConfigureAwait(false); return await EvaluateStatusAsync(cancellationToken).ConfigureAwait(false); }
