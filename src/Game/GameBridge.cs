@@ -56,7 +56,7 @@ namespace RiftbreakerTwitchChaos.Tray.Game
                     bool running = RiftbreakerProcessMonitor.IsRunning();
                     if (!running)
                     {
-                        _lrdb.Disconnect();
+                        await _lrdb.DisconnectAsync(cancellationToken).ConfigureAwait(false);
                         // Clears the readiness state before raising the status, so handlers see
                         // IsReady false.
                         lock (_sync) { _ready = false; _modStatus = null; _gameSessionId = null; }
@@ -71,7 +71,7 @@ namespace RiftbreakerTwitchChaos.Tray.Game
                     else if (IsReady && !_lrdb.IsConnected)
                     {
                         lock (_sync) { _ready = false; _modStatus = null; _gameSessionId = null; }
-                        _lrdb.Disconnect();
+                        await _lrdb.DisconnectAsync(cancellationToken).ConfigureAwait(false);
                         SetStatus("Game unavailable");
                     }
                     else if (!IsReady)

@@ -250,6 +250,17 @@ namespace RiftbreakerTwitchChaos.Tray.Game
             _receiveBuffer.Clear();
         }
 
+        /// <summary>
+        /// Disconnect for callers outside an operation: it waits for the operation lock, so an
+        /// operation in flight is not cut off while it reads or writes the stream and buffer.
+        /// </summary>
+        public async Task DisconnectAsync(CancellationToken cancellationToken)
+        {
+            await _operationLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try { Disconnect(); }
+            finally { _operationLock.Release(); }
+        }
+
         public void Dispose()
         {
             if (_disposed) return;
