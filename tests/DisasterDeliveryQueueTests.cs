@@ -109,6 +109,7 @@ namespace RiftbreakerTwitchChaos.Tray.Tests
             queue.Dispose();
             Assert.Equal("bridge_shutdown", Result(inFlight).Outcome);
             Assert.Equal("bridge_shutdown", Result(waiting).Outcome);
+            Assert.Equal("bridge_shutdown", queue.Enqueue(Request("after-dispose"), null).Error);
         }
 
         [Fact]

@@ -67,7 +67,10 @@ namespace RiftbreakerTwitchChaos.Tray.Queue
             {
                 if (_knownIds.Contains(request.RequestId)) return new QueueSubmission(false, 0, "duplicate");
                 QueuedRequest queued = new QueuedRequest(request, completed);
-                if (!_queue.TryAdd(queued)) return new QueueSubmission(false, 0, "queue_full");
+                // Once Dispose has completed adding, TryAdd throws (ObjectDisposedException is an
+                // InvalidOperationException too), and the request is answered bridge_shutdown.
+                try { if (!_queue.TryAdd(queued)) return new QueueSubmission(false, 0, "queue_full"); }
+                catch (InvalidOperationException) { return new QueueSubmission(false, 0, "bridge_shutdown"); }
                 // Registered only after a successful add, so a "queue_full" rejection lets the
                 // same id be retried later.
                 _knownIds.Add(request.RequestId);
@@ -164,6 +167,9 @@ namespace RiftbreakerTwitchChaos.Tray.Queue
             try { _worker.Wait(TimeSpan.FromSeconds(7)); } catch { }
             // Catches items the worker did not drain, for example when the wait timed out.
             CancelPending("bridge_shutdown");
+            // A worker still in delivery drains the queue when it ends, so both stay undisposed
+            // until then.
+            if (!_worker.IsCompleted) return;
             _queue.Dispose();
             _stop.Dispose();
         }
