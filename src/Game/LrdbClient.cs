@@ -52,7 +52,7 @@ namespace RiftbreakerTwitchChaos.Tray.Game
                 // Always starts from a fresh connection so stale buffered bytes cannot be read as
                 // replies.
                 Disconnect();
-                TcpClient client = new TcpClient(System.Net.Sockets.AddressFamily.InterNetwork) { NoDelay = true };
+                TcpClient client = new TcpClient(AddressFamily.InterNetwork) { NoDelay = true };
                 // Held from the start, so Disconnect closes it when the connect fails or times out.
                 _client = client;
                 Task connect = client.ConnectAsync("127.0.0.1", _port);
@@ -234,8 +234,7 @@ namespace RiftbreakerTwitchChaos.Tray.Game
             Task delay = Task.Delay(timeout, cancellationToken);
             Task completed = await Task.WhenAny(task, delay).ConfigureAwait(false);
             if (!ReferenceEquals(completed, task)) { cancellationToken.ThrowIfCancellationRequested(); throw new TimeoutException("LRDB operation timed out."); }
-            T value = await task.ConfigureAwait(false);
-            return value;
+            return await task.ConfigureAwait(false);
         }
 
         /// <summary>
