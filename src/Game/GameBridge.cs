@@ -53,8 +53,7 @@ namespace RiftbreakerTwitchChaos.Tray.Game
             {
                 try
                 {
-                    bool running = RiftbreakerProcessMonitor.IsRunning();
-                    if (!running)
+                    if (!RiftbreakerProcessMonitor.IsRunning())
                     {
                         await _lrdb.DisconnectAsync(cancellationToken).ConfigureAwait(false);
                         // Clears the readiness state before raising the status, so handlers see
